@@ -90,6 +90,7 @@ namespace AlroNix
                 LogMe.Log("App not found in parameters: " + currentApp + " | " + filePath, "", LogPath);
                 
                 System.Threading.Thread.Sleep(3000);
+                return;
             }
 
             // Beginning step #1: Check for prexisting file

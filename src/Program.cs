@@ -114,7 +114,7 @@ namespace AlroNix
 
                     System.Threading.Thread.Sleep(3000);
 
-                    MakeBackup(filePath);
+                    if (File.Exists(filePath)) MakeBackup(filePath);
 
                     if(NeedsRollback)
                     {

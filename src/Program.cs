@@ -1,16 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Reflection;
 using System.Threading;
 using System.Net;
-using Microsoft.CSharp.RuntimeBinder;
-using System.Collections;
 using System.Data;
 using System.Linq;
 using Microsoft.Office.Interop.Access.Dao;
-using System.Security.Cryptography.X509Certificates;
 using Ionic.Zip;
 using System.Collections.Generic;
 using System.Data.OleDb;

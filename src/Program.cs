@@ -323,15 +323,12 @@ namespace AlroNix
                 NeedsRollback = true;
                 Console.WriteLine("Downloading zip file failed");
                 LogWriter LogMe = new LogWriter();
-                LogMe.Log("Downloading zip file failed", ex.Message.ToString(), LogPath);
+                LogMe.Log("Downloading zip file failed", ex.Message, LogPath);
             }
         }
 
-        public static void CompactAndRepair(string source, string destination)
+        public static void CompactAndRepair(string sourceDBPath, string targetDBPath)
         {
-            string sourceDBPath = source;
-            string targetDBPath = destination;
-
             DBEngine objEngine = new DBEngine();
 
             LogWriter LogMe = new LogWriter();
@@ -380,9 +377,8 @@ namespace AlroNix
             {
                 DBEngine dbEngine = new DBEngine();
                 Workspace wk = dbEngine.Workspaces[0];
-                string dbFullName = pathToAccess;
 
-                Database db = wk.OpenDatabase(dbFullName, false, true, ";pwd=");
+                Database db = wk.OpenDatabase(pathToAccess, false, true, ";pwd=");
                 Recordset rec = db.OpenRecordset(sql);
                 while (!rec.EOF)
                 {
@@ -399,8 +395,8 @@ namespace AlroNix
             catch (Exception e)
             {
                 NeedsRollback = true;
-                Console.WriteLine("Fetching connection string failed: " + e.Message.ToString());
-                LogMe.Log("Fetching connection string failed: ", e.Message.ToString(), LogPath);
+                Console.WriteLine("Fetching connection string failed: " + e.Message);
+                LogMe.Log("Fetching connection string failed: ", e.Message, LogPath);
                 return returnedConnectionString;
             }
         }
@@ -686,9 +682,9 @@ namespace AlroNix
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Rollback failed: " + ex.Message.ToString());
+                Console.WriteLine("Rollback failed: " + ex.Message);
                 LogWriter LogMe = new LogWriter();
-                LogMe.Log("Rollback failed: ", ex.Message.ToString(), LogPath);
+                LogMe.Log("Rollback failed: ", ex.Message, LogPath);
             }
         }
     }

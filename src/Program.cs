@@ -58,7 +58,7 @@ namespace AlroNix
             LogWriter LogMe = new LogWriter();
             LogMe.Log("Parameters: " + currentApp + " | " + filePath, "", LogPath);
 
-            Dictionary<string, string> myDictionary = new Dictionary<string, string>
+            Dictionary<string, string> appDownloadLinks = new Dictionary<string, string>
             {
                 { "TIMAS", "https://updates.example/updates/IA_SQL.zip" },
                 { "EZPRO", "https://updates.example/updates/ezpro.zip" },
@@ -73,10 +73,10 @@ namespace AlroNix
 
 
             // Check for key existence
-            if (myDictionary.ContainsKey(currentApp.ToUpper()))
+            if (appDownloadLinks.ContainsKey(currentApp.ToUpper()))
             {
-                ZipFileName = ZipFileName + Path.GetFileName(myDictionary[currentApp.ToUpper()]);
-                ZipFileDownloadLink = ZipFileDownloadLink + myDictionary[currentApp.ToUpper()];
+                ZipFileName = ZipFileName + Path.GetFileName(appDownloadLinks[currentApp.ToUpper()]);
+                ZipFileDownloadLink = ZipFileDownloadLink + appDownloadLinks[currentApp.ToUpper()];
                 OriginalAccessFileName = Path.GetFileName(filePath);
             }
             else
@@ -299,7 +299,7 @@ namespace AlroNix
             }
         }
 
-        public static void DownloadZipFile(string filePath, string fileTarget)
+        public static void DownloadZipFile(string downloadLink, string fileTarget)
         {
             try
             {
@@ -313,7 +313,7 @@ namespace AlroNix
 
                 using (WebClient client = new WebClient())
                 {
-                    client.DownloadFile(filePath, fileTarget);
+                    client.DownloadFile(downloadLink, fileTarget);
                 }
 
                 Console.WriteLine("Downloading zip file successful");
@@ -559,17 +559,17 @@ namespace AlroNix
         public static void GetODBCTable(string AccessFileName)
         {
             string targetConnection = "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + AccessFileName;
-            string sourceConnection = AccessFileName + ".BAK";
+            string backupFileName = AccessFileName + ".BAK";
             Console.WriteLine("Retrieving ODBCConnections");
             LogWriter LogMe = new LogWriter();
             LogMe.Log("Retrieving ODBCConnections ", "", LogPath);
             try
             {
-                if (!File.Exists(sourceConnection))
+                if (!File.Exists(backupFileName))
                 {
                     NeedsRollback = true;
-                    Console.WriteLine("Backup file not found: " + sourceConnection);
-                    LogMe.Log("Backup file not found", sourceConnection, LogPath);
+                    Console.WriteLine("Backup file not found: " + backupFileName);
+                    LogMe.Log("Backup file not found", backupFileName, LogPath);
                     return;
                 }
 
@@ -584,8 +584,8 @@ namespace AlroNix
                         cmdClear.ExecuteNonQuery();
                     }
 
-                    // configure the target connecion
-                    string backupConnection = "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + sourceConnection;
+                    // configure the backup connection
+                    string backupConnection = "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + backupFileName;
                     using (OleDbConnection BackupAccessConnection = new OleDbConnection(backupConnection))
                     {
                         BackupAccessConnection.Open();
@@ -597,7 +597,7 @@ namespace AlroNix
                                 if (reader == null)
                                 {
                                     NeedsRollback = true;
-                                    LogMe.Log("No reader returned from backup select", sourceConnection, LogPath);
+                                    LogMe.Log("No reader returned from backup select", backupFileName, LogPath);
                                     Console.WriteLine("No data reader returned from backup.");
                                     return;
                                 } 
